@@ -79,7 +79,7 @@ public sealed class ImapEmailSession : IEmailSession
         foreach (var ns in _client.PersonalNamespaces)
         {
             var topLevel = await _client
-                .GetFoldersAsync(ns, cancellationToken: cancellationToken)
+                .GetFolder(ns).GetSubfoldersAsync(cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
             foreach (var folder in topLevel)
             {
