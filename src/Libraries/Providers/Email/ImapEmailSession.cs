@@ -48,7 +48,7 @@ public sealed class ImapEmailSession : IEmailSession
                 await client
                     .AuthenticateAsync(
                         credentials.Username,
-                        credentials.Password!,
+                        credentials.Password,
                         cancellationToken)
                     .ConfigureAwait(false);
             }
