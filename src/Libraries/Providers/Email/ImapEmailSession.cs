@@ -233,7 +233,7 @@ public sealed class ImapEmailSession : IEmailSession
         MimeMessage message)
     {
         var content = new List<EmailAttachmentContent>();
-        const long MaxAttachmentBytes = 8L * 1024 * 1024;
+        const int MaxAttachmentBytes = 8 * 1024 * 1024;
         const long MaxTotalAttachmentBytes = 20L * 1024 * 1024;
         var totalAttachmentBytes = 0L;
 
@@ -249,7 +249,7 @@ public sealed class ImapEmailSession : IEmailSession
             }
 
             var contentType = attachment.ContentType.MimeType.ToLowerInvariant();
-            using var stream = new BoundedMemoryStream((int)MaxAttachmentBytes);
+            using var stream = new BoundedMemoryStream(MaxAttachmentBytes);
             byte[]? bytes = null;
             long? size = null;
             try
@@ -287,8 +287,8 @@ public sealed class ImapEmailSession : IEmailSession
 
     private static byte[]? TrySerializeMessage(MimeMessage message)
     {
-        const long maxRawBytes = 30L * 1024 * 1024;
-        using var stream = new BoundedMemoryStream((int)maxRawBytes);
+        const int maxRawBytes = 30 * 1024 * 1024;
+        using var stream = new BoundedMemoryStream(maxRawBytes);
         try
         {
             message.WriteTo(stream);
